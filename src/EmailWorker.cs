@@ -80,17 +80,6 @@ namespace BLL.Workflows
             Microsoft.Office.Interop.Outlook.MailItem mi = (Microsoft.Office.Interop.Outlook.MailItem)app.CreateItem(Microsoft.Office.Interop.Outlook.OlItemType.olMailItem);
             mi.BodyFormat = Microsoft.Office.Interop.Outlook.OlBodyFormat.olFormatHTML;
 
-            // 1st -- add 
-            if (_Instruction.Attachments != null)
-                foreach (string attachment in _Instruction.Attachments)
-                {
-                    string displayName = System.IO.Path.GetFileName(attachment);
-                    // This loop adds every listed path without checking it exists; a missing file
-                    // throws here, before the checked loop further down reports it as a non-fatal
-                    // error.
-                    mi.Attachments.Add(attachment, null, null, displayName);
-                }
-            
             // Display(false) shows the item without waiting for the user, so the send below goes
             // on at once.
             mi.Display(false);  

@@ -29,9 +29,14 @@ namespace BLL.Workflows
                 EventLog.CreateEventSource(_LogSource, _LogName);
             }
             _EventLog = new EventLog(_LogName, ".", _LogSource);
-            _EventLog.MaximumKilobytes = (4096);
-            // Caps the log at 4096 KB and, when full, overwrites entries older than 7 days.
-            _EventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 7);
+            // Caps the log at 4096 KB and, when full, overwrites entries older than 7 days, where
+            // the event log supports it; Mono's file-based log throws NotSupportedException.
+            try
+            {
+                _EventLog.MaximumKilobytes = (4096);
+                _EventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 7);
+            }
+            catch (NotSupportedException) { }
         }
 
         public static void Info(String info)
