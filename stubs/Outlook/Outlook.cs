@@ -32,7 +32,6 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class Recipients : List<string>
     {
-        public new void Add(string name) { base.Add(name); }
     }
 
     public class Attachments : List<string>
