@@ -119,7 +119,7 @@ namespace BLL.Workflows
             mi.HTMLBody = body;
             
             // 4th -- recipients
-            string[] toAddresses = _Instruction.ToAddress.Split(',', ';'); ;
+            string[] toAddresses = _Instruction.ToAddress.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string address in toAddresses)
                 mi.Recipients.Add(address);
 
@@ -165,13 +165,15 @@ namespace BLL.Workflows
 
         private void SendEmailUsingSmtp()
         {
-            MailMessage mailMessage = new MailMessage();
+            using MailMessage mailMessage = new MailMessage();
+            // Mono's MailMessage.Dispose leaves the attachments open, so they are disposed as well.
+            using AttachmentCollection attachments = mailMessage.Attachments;
             // Unlike the Outlook path, the sender comes from FromAddress; a null or malformed
             // value throws here and the mail is not sent.
             mailMessage.From = new MailAddress(_Instruction.FromAddress);
 
             // 2nd -- recipients
-            string[] toAddresses = _Instruction.ToAddress.Split(',', ';'); ;
+            string[] toAddresses = _Instruction.ToAddress.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
 
             foreach (string address in toAddresses)
                 mailMessage.To.Add(new MailAddress(address));
@@ -179,7 +181,7 @@ namespace BLL.Workflows
             // 3nd -- CC
             if (!string.IsNullOrEmpty(_Instruction.CC))
             {
-                string[] ccAddresses = _Instruction.CC.Split(',', ';');
+                string[] ccAddresses = _Instruction.CC.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string ccAddress in ccAddresses)
                     mailMessage.CC.Add(new MailAddress(ccAddress));
             }
@@ -211,7 +213,7 @@ namespace BLL.Workflows
             mailMessage.IsBodyHtml = true;
             
             // Only the host is given, so the client's default port is used.
-            SmtpClient smtpClient = new SmtpClient(_Instruction.SmtpServer);
+            using SmtpClient smtpClient = new SmtpClient(_Instruction.SmtpServer);
             
             // Credentials are set only when authentication is required; otherwise the client sends
             // without any.
@@ -248,8 +250,8 @@ namespace BLL.Workflows
                 }
             }
 
-            // Neither the message nor the client is disposed, so attached files may stay open
-            // after sending.
+            // Both are disposed when this method ends, sent or not, which closes the attached files
+            // and the connection.
             smtpClient.Send(mailMessage);
         }
     }

@@ -125,10 +125,17 @@ namespace BLL.Workflows
             // CancelWork here finds no thread to abort.
             if (WorkerStartedEvent != null) WorkerStartedEvent(this.JobTicket, this, this.GetType(), this.Instruction);
 
-            // Recording the caller's own thread means CancelWork would abort the caller, not just
-            // the work.
+            // The caller's own thread is recorded only while the work runs, so a later CancelWork
+            // neither aborts the caller nor reports finished work as cancelled.
             this._WorkerThread = Thread.CurrentThread;
-            this.StartWork(); // <-- actual do work
+            try
+            {
+                this.StartWork(); // <-- actual do work
+            }
+            finally
+            {
+                this._WorkerThread = null;
+            }
         }
 
         /// <summary>
@@ -151,15 +158,16 @@ namespace BLL.Workflows
         /// </summary>
         public void CancelWork()
         {
-            // Does nothing before DoWork or DoWorkAsync has run, and nothing once the thread has
-            // ended.
-            if (_WorkerThread != null)
+            // Does nothing before DoWork or DoWorkAsync has run, once the thread has ended, or once
+            // DoWork has returned; the field is read once, as DoWork clears it when its work ends.
+            Thread workerThread = _WorkerThread;
+            if (workerThread != null)
             {
-                if (_WorkerThread.IsAlive)
+                if (workerThread.IsAlive)
                 {
                     // The cancelled event is raised only after Abort is requested, and only if the
                     // thread was alive at the check.
-                    _WorkerThread.Abort();
+                    workerThread.Abort();
                     if (WorkerCancelledEvent != null) WorkerCancelledEvent(this.JobTicket, this.GetType(), this.Instruction);     
                 }
             }

@@ -51,6 +51,8 @@ namespace Workflows.Tests
         public void SmtpSendsTheMailAndReportsAMissingAttachment()
         {
             EmailInstruction instruction = Instruction(false);
+            instruction.ToAddress += ";";
+            instruction.CC += ",";
             Send(instruction);
 
             Assert.True(finished);
@@ -62,6 +64,7 @@ namespace Workflows.Tests
             Assert.Contains("X-Priority: 1", mail);
             Assert.Contains("<p>Hello Ann, see Paris</p>", mail);
             Assert.Contains(Path.GetFileName(instruction.Attachments[0]), mail);
+            File.Open(instruction.Attachments[0], FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
@@ -81,6 +84,7 @@ namespace Workflows.Tests
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Environment.SetEnvironmentVariable("OUTLOOK_SENT_ITEMS", folder);
             EmailInstruction instruction = Instruction(true);
+            instruction.ToAddress += ";";
             Send(instruction);
 
             Assert.True(finished);

@@ -17,10 +17,11 @@ namespace Workflows.Tests
             ManualStartWorker worker = new ManualStartWorker();
             Guid ticket = Guid.NewGuid();
             ManualStartInstruction instruction = new ManualStartInstruction { ComponentID = Guid.NewGuid(), TriggerType = "Manual" };
-            Guid started = Guid.Empty, finished = Guid.Empty;
+            Guid started = Guid.Empty, finished = Guid.Empty, cancelled = Guid.Empty;
             ResultBase output = null;
             worker.WorkerStartedEvent += (t, w, type, i) => started = t;
             worker.WorkerFinishedEvent += (t, type, i, o) => { finished = t; output = o; };
+            worker.WorkerCancelledEvent += (t, type, i) => cancelled = t;
 
             worker.SetInstruction(ticket, instruction.ToXml().ToString(), "workflow", "start");
             worker.DoWork();
@@ -29,6 +30,8 @@ namespace Workflows.Tests
             Assert.Equal(ticket, finished);
             Assert.IsType<ManualStartOutput>(output);
             Assert.Equal("Manual", ((ManualStartInstruction)worker.Instruction).TriggerType);
+            worker.CancelWork();
+            Assert.Equal(Guid.Empty, cancelled);
 
             InstructionBase before = worker.Instruction;
             Assert.ThrowsAny<XmlException>(() => worker.SetInstruction(Guid.NewGuid(), "<ManualStartInstruction", "workflow", "start"));
@@ -36,9 +39,7 @@ namespace Workflows.Tests
             Assert.Same(before, worker.Instruction);
 
             ManualResetEvent working = new ManualResetEvent(false);
-            Guid cancelled = Guid.Empty;
             worker.WorkerFinishedEvent += (t, type, i, o) => { working.Set(); Thread.Sleep(30000); };
-            worker.WorkerCancelledEvent += (t, type, i) => cancelled = t;
             worker.DoWorkAsync();
             Assert.True(working.WaitOne(10000));
             worker.CancelWork();
