@@ -250,8 +250,8 @@ namespace BLL.Workflows
                 }
             }
 
-            // Both are disposed when this method ends, sent or not, which closes the attached files
-            // and the connection.
+            // The message, its attachments and the client are disposed when this method ends, sent
+            // or not, which closes the attached files and the connection.
             smtpClient.Send(mailMessage);
         }
     }
