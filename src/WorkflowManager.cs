@@ -533,22 +533,21 @@ namespace BLL.Workflows
 
                                 Type toType = fieldMapper.ToType;
                                 MethodConstructInfo constructor = new MethodConstructInfo(toType, "Convert", args, fieldMapper.Code);
-                                object value2 = CodeDomUtil.ExecuteMethod(constructor);
-                                value = value2;
+                                value = CodeDomUtil.ExecuteMethod(constructor);
                             }
 
 
 
                             // Fields are tried before properties, matching the order used to read
                             // the source value.
-                            System.Reflection.FieldInfo field2 = instruction.GetType().GetField(fieldMapper.ToFieldName);
-                            if (field2 != null)
-                                field2.SetValue(instruction, value);
+                            System.Reflection.FieldInfo targetField = instruction.GetType().GetField(fieldMapper.ToFieldName);
+                            if (targetField != null)
+                                targetField.SetValue(instruction, value);
                             else
                             {
-                                System.Reflection.PropertyInfo property2 = instruction.GetType().GetProperty(fieldMapper.ToFieldName);
-                                if (property2 != null)
-                                    property2.SetValue(instruction, value, null);
+                                System.Reflection.PropertyInfo targetProperty = instruction.GetType().GetProperty(fieldMapper.ToFieldName);
+                                if (targetProperty != null)
+                                    targetProperty.SetValue(instruction, value, null);
                             }
                         }
                     }
