@@ -144,7 +144,7 @@ namespace BLL.Workflows
                     {
                         if (string.IsNullOrEmpty(attachmentPath) || !System.IO.File.Exists(attachmentPath))
                         {
-                            string message = string.Format("Attachment file is not found");
+                            string message = "Attachment file is not found";
                             // telling workflow that this attachment file not found..
                             if (WorkerErredEvent != null) WorkerErredEvent(this.JobTicket, this.GetType(), this._Instruction, message, false);  
                         }
@@ -238,7 +238,7 @@ namespace BLL.Workflows
                         // message is still sent without them.
                         if (string.IsNullOrEmpty(attachmentPath) || !System.IO.File.Exists(attachmentPath))
                         {
-                            string message = string.Format("Attachment file is not found");
+                            string message = "Attachment file is not found";
                             // telling workflow that this attachment file not found..
                             if (WorkerErredEvent != null) WorkerErredEvent(this.JobTicket, this.GetType(), this._Instruction, message, false);
                         }

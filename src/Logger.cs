@@ -33,7 +33,7 @@ namespace BLL.Workflows
             // the event log supports it; Mono's file-based log throws NotSupportedException.
             try
             {
-                _EventLog.MaximumKilobytes = (4096);
+                _EventLog.MaximumKilobytes = 4096;
                 _EventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 7);
             }
             catch (NotSupportedException) { }
