@@ -11,7 +11,13 @@ if ! dpkg -s $packages >/dev/null 2>&1; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null
 fi
 
-pg_ctlcluster 15 main status >/dev/null 2>&1 || pg_ctlcluster 15 main start
+# The server is asked itself whether it answers: a machine can start with a server that is still going
+# down, or with the pid file and socket of one that was killed, and pg_ctl status may take either for up.
+for _ in $(seq 50); do
+    pg_isready -q && break
+    pg_ctlcluster 15 main start || sleep 0.2
+done
+pg_isready
 su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname = 'workflows'\"" | grep -q 1 \
     || su postgres -c "psql -c \"CREATE ROLE workflows LOGIN PASSWORD 'workflows'\""
 for database in workflows workflows_tests; do
